@@ -77,6 +77,7 @@ public class Harness : IDisposable
     public void Play(int level, bool fast = true)
     {
         Set(Saves, "level", level);
+        if (level > 4) Set(Saves, "level_start", level);
         Set(Saves, "fast_game", fast);
         if (level <= 4) Run("click StartButtonMainMenu", "click CloseTutorial");
         else Run("click StartButtonMainMenu", "click OpenEquipPannelButton", "click ResetLevel");
@@ -134,5 +135,14 @@ public class Harness : IDisposable
     {
         Game.StartCoroutine((IEnumerator)Call(method, args));
         Run("wait 0");
+    }
+}
+
+public static class Reflect
+{
+    // An enum value of one of CameraMoves' nested types, by name.
+    public static object Enum(string type, string value)
+    {
+        return System.Enum.Parse(typeof(CameraMoves).Assembly.GetType(type), value);
     }
 }
