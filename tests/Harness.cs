@@ -83,7 +83,8 @@ public class Harness : IDisposable
         else Run("click StartButtonMainMenu", "click OpenEquipPannelButton", "click ResetLevel");
     }
 
-    public string Tile(int x, int y) { return Get(((object[])((Array)Get("table")).GetValue(x)).GetValue(y) ?? throw new Exception(), "contentType").ToString(); }
+    public string Tile(int x, int y) { return Get(((object[])((Array)Get("table")).GetValue(x)).GetValue(y), "contentType").ToString(); }
+    public void SetTile(int x, int y, string content) { Set(((object[])((Array)Get("table")).GetValue(x)).GetValue(y), "contentType", Reflect.Enum("CameraMoves+GameTile+TileContentType", content)); }
     public int Width { get { return ((Array)Get("table")).Length; } }
     public int Height { get { return ((Array)((Array)Get("table")).GetValue(0)).Length; } }
     public (int x, int y) HeroAt { get { return (HeroInt("tile_x"), HeroInt("tile_y")); } }
