@@ -734,9 +734,9 @@ namespace UnityEngine
             {
                 return m.Invoke(target, m.GetParameters().Length == 0 ? null : new object[] { arg });
             }
-            catch (TargetInvocationException e)
+            catch (Exception e)
             {
-                Debug.LogError(e.InnerException);
+                Debug.LogError(e is TargetInvocationException ? e.InnerException : e);
                 return null;
             }
         }

@@ -125,6 +125,21 @@ public class Harness : IDisposable
         throw new Exception("no way to " + content);
     }
 
+    // Taps a free neighbour of the hero; returns it.
+    public (int x, int y) Step()
+    {
+        (int x, int y) to = Neighbours(HeroAt.x, HeroAt.y).First(n => Tile(n.x, n.y) == "Free");
+        Run("tap " + to.x + " " + to.y);
+        return to;
+    }
+
+    // The hero walks out of stamina.
+    public void Die()
+    {
+        Set(Hero, "energy", 10);
+        Step();
+    }
+
     public string TapNextTo(string content)
     {
         (int x, int y) t = WalkNextTo(content);

@@ -63,8 +63,7 @@ public class JobTests
         using (Harness h = new Harness())
         {
             h.Play(1);
-            var to = h.Neighbours(0, 0).First(n => h.Tile(n.x, n.y) == "Free");
-            h.Run("tap " + to.x + " " + to.y);
+            var to = h.Step();
             Assert.Equal(to, h.HeroAt);
             Assert.Equal(990, h.HeroInt("energy"));
             Assert.Equal('H', Player.Cells()[to.x, to.y]);
@@ -135,9 +134,7 @@ public class JobTests
         using (Harness h = new Harness())
         {
             h.Play(1);
-            Harness.Set(h.Hero, "energy", 10);
-            var to = h.Neighbours(0, 0).First(n => h.Tile(n.x, n.y) == "Free");
-            h.Run("tap " + to.x + " " + to.y);
+            h.Die();
             Assert.Contains("Title: you died", h.Screen);
             Assert.Contains("HeroLevel text: hero level 1", h.Screen);
             Assert.Contains("MissionA1 text: Kill 30 monsters (2 coins)", h.Screen);
@@ -154,9 +151,7 @@ public class JobTests
             h.Play(1);
             object mission = ((Array)Harness.Get(h.Saves, "missionsA")).GetValue(0);
             Harness.Set(mission, "completed", 30);
-            Harness.Set(h.Hero, "energy", 10);
-            var to = h.Neighbours(0, 0).First(n => h.Tile(n.x, n.y) == "Free");
-            h.Run("tap " + to.x + " " + to.y);
+            h.Die();
             Assert.Equal(3, (int)Harness.Get(mission, "index"));
             Assert.Equal(2, h.Save("coins"));
             Assert.Contains("MissionA1 text: Open 10 chests (2 coins)", h.Screen);
@@ -258,9 +253,8 @@ public class JobTests
         {
             h.Play(1);
             Harness.Set(h.Game, "death_count", 2);
-            Harness.Set(h.Hero, "energy", 10);
-            var to = h.Neighbours(0, 0).First(n => h.Tile(n.x, n.y) == "Free");
-            h.Run("tap " + to.x + " " + to.y, "click OpenBuyPannelButton");
+            h.Die();
+            h.Run("click OpenBuyPannelButton");
             Assert.Contains("Message: please support the developers", h.Screen);
             h.Run("click WatchVideoAd");
             Assert.Contains("Message: Thank you so much for watching the ad.", h.Screen);

@@ -201,8 +201,7 @@ public class RuleTests
             h.Play(1);
             ((Array)h.Get("button_items")).SetValue(Reflect.Enum("CameraMoves+Chest+Type", "Stamina1"), 1);
             Harness.Set(h.Hero, "energy", 250);
-            var to = h.Neighbours(0, 0).First(n => h.Tile(n.x, n.y) == "Free");
-            h.Run("tap " + to.x + " " + to.y);
+            var to = h.Step();
             Assert.Contains("notice: WARNING: LOW Stamina. Use the Potion to replentish your energy.", h.Screen);
             h.Run("tap 0 0");
             Assert.DoesNotContain("notice:", h.Screen);
