@@ -157,7 +157,7 @@ public class GameScene
         Label("fast game", fast, "fast game");
         foreach (string message in new[] { "OpenBuyPannelButton", "StartButton", "HideResetPanel", "OpenMainMenuButtonFromPause", "ShareVideo" }) Button(message, reset);
         Make("Unused", reset).AddComponent<UIButton>();
-        GameObject sound = Button("ToggleSound", reset);
+        GameObject sound = Button("ToggleSound", reset, false);
         Make("SoundOff", sound).AddComponent<UISprite>().spriteName = "sound off";
         foreach (string name in new[] { "HeroLevel", "MissionA1", "MissionB", "MissionA2" }) Slider(name, reset, true);
 
