@@ -32,12 +32,12 @@ public static class EasyTouch
 
     static int touchCount;
     static bool pinchEnabled = true;
-    static bool twistEnabled = true;
     static float lastTime;
     static Vector2 lastPosition;
 
     public static int GetTouchCount() { return touchCount; }
-    public static void SetEnableTwist(bool enable) { twistEnabled = enable; }
+    // No twist gesture is handed in.
+    public static void SetEnableTwist(bool enable) { }
     public static void SetEnablePinch(bool enable) { pinchEnabled = enable; }
 
     static void Raise(TouchHandler handler, Vector2 position, float deltaPinch = 0)

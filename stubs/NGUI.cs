@@ -226,7 +226,6 @@ public class InvGameItem
         quality = q;
     }
 
-    public int baseItemID { get { return mBaseItemID; } }
     public InvBaseItem baseItem { get { return mBaseItem; } }
     public int icon_id { get { return mBaseItem.icon_id; } }
     public string name { get { return quality + " " + mBaseItem.name; } }
