@@ -240,6 +240,7 @@ public class JobTests
             Camera camera = h.Player.Scene.Camera.GetComponent<Camera>();
             h.Run("pinch -1000");
             Assert.Equal(7f, camera.orthographicSize);
+            Assert.Equal(0.6f, ((GameObject)h.Get("Lifebars")).transform.localScale.x, 3);
             h.Run("pinch 1000");
             Assert.Equal(1f, camera.orthographicSize);
             Assert.Equal(1.6f, ((GameObject)h.Get("Lifebars")).transform.localScale.x, 3);
