@@ -11,6 +11,9 @@ public class Player
 {
     public const float FrameSeconds = 1f / 30;
     public const float SettleSeconds = 8f;
+    // The tile layout of CameraMoves.GenerateTable: odd rows shifted by half a tile.
+    const float TileWidth = 2f;
+    const float TileHeight = 1.7f;
 
     public readonly GameScene Scene;
     public readonly List<string> Notices = new List<string>();
@@ -116,7 +119,7 @@ public class Player
                 slot.SendMessage("OnClick");
                 return null;
             case "tap":
-                Vector3 world = new Vector3((int)a * 2f + ((int)b % 2) * 1f, -(int)b * 1.7f, 0);
+                Vector3 world = new Vector3((int)a * TileWidth + ((int)b % 2) * TileWidth / 2, -(int)b * TileHeight, 0);
                 Vector3 screen = Camera.main.WorldToScreenPoint(world);
                 EasyTouch.Tap(new Vector2(screen.x, screen.y));
                 return null;
@@ -191,12 +194,12 @@ public class Player
 
     public static int Row(Vector3 p)
     {
-        return (int)Math.Round(-p.y / 1.7f);
+        return (int)Math.Round(-p.y / TileHeight);
     }
 
     public static int Column(Vector3 p)
     {
-        return (int)Math.Round((p.x - Row(p) % 2) / 2f);
+        return (int)Math.Round((p.x - Row(p) % 2 * TileWidth / 2) / TileWidth);
     }
 
     // One cell a tile, odd rows shifted half a cell as the game lays them: what stands in front wins.

@@ -161,4 +161,10 @@ public static class Reflect
     {
         return System.Enum.Parse(typeof(CameraMoves).Assembly.GetType(type), value);
     }
+
+    // A chest reward or power-up.
+    public static object Luck(string value)
+    {
+        return Enum("CameraMoves+Chest+Type", value);
+    }
 }

@@ -115,8 +115,8 @@ public class RuleTests
         {
             h.Play(5);
             Array buttons = (Array)h.Get("button_items");
-            buttons.SetValue(Reflect.Enum("CameraMoves+Chest+Type", "Block"), 1);
-            buttons.SetValue(Reflect.Enum("CameraMoves+Chest+Type", "DoubleDamage"), 2);
+            buttons.SetValue(Reflect.Luck("Block"), 1);
+            buttons.SetValue(Reflect.Luck("DoubleDamage"), 2);
             Harness.Set(h.Hero, "keys", 1);
             Harness.Set(h.Get("current_level"), "no_fog", true);
             object chest = ((Array)h.Get("chests")).GetValue(0);
@@ -151,12 +151,12 @@ public class RuleTests
                 h.RunRoutine("HeroAttack", x, y);
                 return 10000 - (int)Harness.Get(enemy, "life");
             };
-            items[Reflect.Enum("CameraMoves+Chest+Type", "Attack")] = 2;
+            items[Reflect.Luck("Attack")] = 2;
             Assert.Equal(13, hit());
-            items[Reflect.Enum("CameraMoves+Chest+Type", "DoubleDamage")] = 1;
+            items[Reflect.Luck("DoubleDamage")] = 1;
             Assert.Equal(39, hit());
             Assert.Equal(13, hit());
-            items[Reflect.Enum("CameraMoves+Chest+Type", "TripleDamage")] = 1;
+            items[Reflect.Luck("TripleDamage")] = 1;
             Assert.Equal(65, hit());
             Harness.Set(h.Hero, "crit", 100f);
             Assert.Equal(20, hit());
@@ -177,17 +177,17 @@ public class RuleTests
             Harness.Set(h.Hero, "life", 1000);
             h.RunRoutine("EnemyAttack", 0, false, false);
             Assert.Equal(1000 - damage, h.HeroInt("life"));
-            items[Reflect.Enum("CameraMoves+Chest+Type", "Block")] = 1;
+            items[Reflect.Luck("Block")] = 1;
             h.RunRoutine("EnemyAttack", 0, false, false);
             Assert.Equal(1000 - damage, h.HeroInt("life"));
             Assert.Contains("Blocked", h.Player.Hits);
             Assert.Empty(items);
-            items[Reflect.Enum("CameraMoves+Chest+Type", "FirstHit")] = 10;
+            items[Reflect.Luck("FirstHit")] = 10;
             h.RunRoutine("EnemyAttack", 0, false, false);
             Assert.Equal(1000 - damage, h.HeroInt("life"));
             Assert.Contains("Dodged", h.Player.Hits);
             items.Clear();
-            items[Reflect.Enum("CameraMoves+Chest+Type", "Invisibility")] = 1;
+            items[Reflect.Luck("Invisibility")] = 1;
             h.WalkNextTo("Enemy");
             Assert.Equal(1000 - damage, h.HeroInt("life"));
         }
@@ -199,7 +199,7 @@ public class RuleTests
         using (Harness h = new Harness())
         {
             h.Play(1);
-            ((Array)h.Get("button_items")).SetValue(Reflect.Enum("CameraMoves+Chest+Type", "Stamina1"), 1);
+            ((Array)h.Get("button_items")).SetValue(Reflect.Luck("Stamina1"), 1);
             Harness.Set(h.Hero, "energy", 250);
             var to = h.Step();
             Assert.Contains("notice: WARNING: LOW Stamina. Use the Potion to replentish your energy.", h.Screen);
