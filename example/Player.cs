@@ -159,14 +159,14 @@ public class Player
         }
     }
 
-    // The screen: visible buttons, labels, sliders, checkbox, camera, notices, hit texts, board.
+    // The screen: visible buttons, labels, sliders, checkbox, camera, music, hero's look, notices, hit texts, board.
     public string Screen()
     {
         StringBuilder sb = new StringBuilder();
         List<string> buttons = new List<string>();
         foreach (UIButtonMessage m in Scene.UI.GetComponentsInChildren<UIButtonMessage>())
         {
-            UISprite icon = m.GetComponentsInChildren<UISprite>().Skip(1).FirstOrDefault(s => !string.IsNullOrEmpty(s.spriteName));
+            UISprite icon = m.GetComponentsInChildren<UISprite>().FirstOrDefault(s => s.gameObject != m.gameObject && !string.IsNullOrEmpty(s.spriteName));
             buttons.Add(m.functionName + (icon == null ? string.Empty : "[" + icon.spriteName + "]"));
         }
         sb.AppendLine("buttons: " + string.Join(" ", buttons));
@@ -183,6 +183,11 @@ public class Player
         }
         Camera cam = Scene.Camera.GetComponent<Camera>();
         sb.AppendLine("camera: x=" + F(cam.transform.position.x) + " y=" + F(cam.transform.position.y) + " size=" + F(cam.orthographicSize));
+        sb.AppendLine("music: " + (Scene.Game.audio.isPlaying ? Scene.Game.audio.clip.name : "off"));
+        foreach (HeroParts hero in Host.SceneObjects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<HeroParts>()).Where(p => p != null))
+        {
+            sb.AppendLine("hero: " + string.Join(", ", hero.GetComponentsInChildren<Transform>().Where(t => t.GetComponentsInChildren<Transform>(true).Length == 1).Select(t => t.name)));
+        }
         foreach (string notice in Notices) sb.AppendLine("notice: " + notice.Replace("\n", " | "));
         if (Hits.Count > 0) sb.AppendLine("hit texts: " + string.Join(", ", Hits));
         sb.Append(Board());

@@ -16,6 +16,7 @@ public class JobTests
             AudioSource music = (AudioSource)h.Get("audio");
             Assert.Equal("MainMenuMusic", music.clip.name);
             Assert.True(music.isPlaying);
+            Assert.Contains("music: MainMenuMusic", h.Screen);
             Assert.Equal(1, h.Save("level"));
             Assert.Contains(h.Log, l => l.Contains("StartGame"));
         }
@@ -171,6 +172,8 @@ public class JobTests
             Assert.False((bool)Harness.Get(h.Saves, "sound"));
             Assert.False(((AudioSource)h.Get("audio")).isPlaying);
             Assert.Contains(h.Player.Scene.UI.GetComponentsInChildren<UISprite>(), s => s.spriteName == "sound off");
+            Assert.Contains("ToggleSound[sound off]", h.Screen);
+            Assert.Contains("music: off", h.Screen);
             h.Run("check", "click HideResetPanel");
             Assert.True((bool)Harness.Get(h.Saves, "fast_game"));
             Assert.True(h.Visible("OpenResetPanelWHide"));
@@ -225,6 +228,7 @@ public class JobTests
             HeroParts parts = ((GameObject)Harness.Get(h.Hero, "hero")).GetComponent<HeroParts>();
             Assert.True(parts.C_Helmet.activeSelf);
             Assert.True(parts.C_Helmet.transform.GetChild(1).gameObject.activeSelf);
+            Assert.Matches("hero: .*Helm 1", h.Screen);
         }
     }
 
