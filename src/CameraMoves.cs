@@ -1013,14 +1013,14 @@ public class CameraMoves : MonoBehaviour
         {
             enemy_k = config["map_monster_max"].AsInt;
         }
-        current_level.enemy_num = Convert.ToInt32(Math.Round(current_level.gridX * current_level.gridX * enemy_k / 100f));
+        current_level.enemy_num = Convert.ToInt32(Math.Round(current_level.gridX * current_level.gridY * enemy_k / 100f));
 
         int blocked_k = config["map_blocked_base"].AsInt + Convert.ToInt32(Math.Round(config["map_blocked_k"].AsFloat*(level - 1)));
         if (blocked_k > config["map_blocked_max"].AsInt)
         {
             blocked_k = config["map_blocked_max"].AsInt;
         }
-        current_level.blocked_num = Convert.ToInt32(Math.Round(current_level.gridX * current_level.gridX * blocked_k / 100f));
+        current_level.blocked_num = Convert.ToInt32(Math.Round(current_level.gridX * current_level.gridY * blocked_k / 100f));
 
         current_level.keys_num = 3;
         if (level <= config["map_last_1key"].AsInt)
@@ -2424,7 +2424,7 @@ public class CameraMoves : MonoBehaviour
                     int found_chests = 0;
                     for (int tt = 0; tt < current_level.chest_num; tt++)
                     {
-                        if (this.chests[tt].chest == null)
+                        if (tt != i && table[this.chests[tt].tile_x][this.chests[tt].tile_y].contentType != GameTile.TileContentType.Chest)
                         {
                             found_chests++;
                         }
@@ -3035,12 +3035,16 @@ public class CameraMoves : MonoBehaviour
                 yield break;
             }
         }
-        if (hero.active_items.ContainsKey(Chest.Type.Block))
+        bool blocked = hero.block > 0 && UnityEngine.Random.Range(0f, 100f) < hero.block;
+        if (blocked || hero.active_items.ContainsKey(Chest.Type.Block))
         {
-            hero.active_items[Chest.Type.Block]--;
-            if (hero.active_items[Chest.Type.Block] == 0)
+            if (!blocked)
             {
-                hero.active_items.Remove(Chest.Type.Block);
+                hero.active_items[Chest.Type.Block]--;
+                if (hero.active_items[Chest.Type.Block] == 0)
+                {
+                    hero.active_items.Remove(Chest.Type.Block);
+                }
             }
 
             hittext.Add("Blocked", Color.grey, 0, hero.hero.transform.TransformPoint(hero.pivot));
@@ -3363,6 +3367,7 @@ public class CameraMoves : MonoBehaviour
             case Mission.Event.START_MAP:
                 break;
             case Mission.Event.FINISHED_MAP:
+                bool finished = hero.life > 0 && hero.energy > 0;
                 foreach (Mission m in saves.missionsA)
                 {
                     if (m.typeA == Mission.TypeA.PLAY_X_MAPS)
@@ -3392,13 +3397,13 @@ public class CameraMoves : MonoBehaviour
                             m.completed++;
                         }
                     }
-                    if (m.typeB == Mission.TypeB.FINISH_X_MAPS)
+                    if (m.typeB == Mission.TypeB.FINISH_X_MAPS && finished)
                     {
                         m.completed++;
                     }
                     if (m.typeB == Mission.TypeB.FINISH_X_LEVELS_WO_ATTACK)
                     {
-                        if (m.modifier == 0)
+                        if (m.modifier == 0 && finished)
                         {
                             m.completed++;
                         }
@@ -3419,7 +3424,7 @@ public class CameraMoves : MonoBehaviour
                                 break;
                             }
                         }
-                        if (!found)
+                        if (!found && finished)
                         {
                             m.completed++;
                         }

@@ -23,9 +23,9 @@ public class RuleTests
             Assert.Equal(new[] { 7, 5, 0, 7, 1, 0 }, Level(h, 1));
             Assert.Equal(new[] { 7, 5, 2, 7, 1, 0 }, Level(h, 2));
             Assert.Equal(new[] { 7, 5, 5, 7, 1, 1 }, Level(h, 3));
-            Assert.Equal(new[] { 7, 5, 5, 7, 1, 2 }, Level(h, 4));
-            Assert.Equal(new[] { 11, 8, 15, 24, 2, 3 }, Level(h, 8));
-            Assert.Equal(new[] { 12, 8, 23, 36, 3, 4 }, Level(h, 20));
+            Assert.Equal(new[] { 7, 5, 4, 5, 1, 2 }, Level(h, 4));
+            Assert.Equal(new[] { 11, 8, 11, 18, 2, 3 }, Level(h, 8));
+            Assert.Equal(new[] { 12, 8, 15, 24, 3, 4 }, Level(h, 20));
         }
     }
 
@@ -64,7 +64,7 @@ public class RuleTests
             for (int x = 0; x < h.Width; x++)
                 for (int y = 0; y < h.Height; y++)
                     if (h.Tile(x, y) == "Blocked") blocked++; else open_tiles++;
-            Assert.Equal(36, blocked);
+            Assert.Equal(24, blocked);
             Assert.Equal(open_tiles, reached.Count);
         }
     }
