@@ -95,7 +95,7 @@ public class CameraMoves : MonoBehaviour
     private UIButton First;
     private UIButton Second;
     private UIButton Third;
-    private UILabel Labe;
+    private UILabel CoinsLabel;
 
     private int death_count = 0;
     private bool can_record = false;
@@ -795,7 +795,7 @@ public class CameraMoves : MonoBehaviour
                 enemies[enemy].coin_chance = config["coin_base_max"].AsFloat;
             }
 
-            enemies[enemy].type = table_level[tab % 75] - 1;
+            enemies[enemy].type = table_level[tab % table_level.Length] - 1;
             enemies[enemy].level = level_level - tab + 1;
 
             enemies[enemy].damage = 8 + 2 * tab;
@@ -2018,9 +2018,9 @@ public class CameraMoves : MonoBehaviour
         HideCardsButton = PackMenu.GetComponentsInChildren<UIButton>(true)[5];
         BackCardsButton = PackMenu.GetComponentsInChildren<UIButton>()[0];
         NextCardsButton = PackMenu.GetComponentsInChildren<UIButton>()[1];
-        Labe = PackMenu.GetComponentInChildren<UILabel>();
+        CoinsLabel = PackMenu.GetComponentInChildren<UILabel>();
 
-        Labe.text = saves.coins + " coins";
+        CoinsLabel.text = saves.coins + " coins";
         UITooltip.ShowText(null);
         if (saves.sound && audio.clip != ShopMusic)
         {
@@ -2776,8 +2776,8 @@ public class CameraMoves : MonoBehaviour
     {
         if (hero.keys == door.keys)
         {
-            int key_id = door.door.GetComponentsInChildren<Transform>(true).Length;
-            door.door.GetComponentsInChildren<Transform>(true)[key_id-1].gameObject.SetActive(true);
+            int count = door.door.GetComponentsInChildren<Transform>(true).Length;
+            door.door.GetComponentsInChildren<Transform>(true)[count-1].gameObject.SetActive(true);
             Animator anim = door.door.GetComponent<Animator>();
             anim.Play("Open");
             UnsubscribeEvent();
@@ -2996,8 +2996,7 @@ public class CameraMoves : MonoBehaviour
     {
         anim_hero = (anim_hero) && (!saves.fast_game || !forced);
 
-        Animator anim = null;
-        anim = enemies[id].enemy.GetComponent<Animator>();
+        Animator anim = enemies[id].enemy.GetComponent<Animator>();
         if (anim == null)
         {
             anim = enemies[id].enemy.GetComponentInChildren<Animator>();
@@ -3130,7 +3129,7 @@ public class CameraMoves : MonoBehaviour
         int damage = hero.damage;
         if (hero.active_items.ContainsKey(Chest.Type.Attack))
         {
-            damage += System.Convert.ToInt32(System.Math.Round(damage * hero.active_items[Chest.Type.Attack] * 0.15f));
+            damage += Convert.ToInt32(Math.Round(damage * hero.active_items[Chest.Type.Attack] * 0.15f));
         }
         if (hero.active_items.ContainsKey(Chest.Type.DoubleDamage))
         {
@@ -3637,10 +3636,10 @@ public class CameraMoves : MonoBehaviour
         try
         {
             Stream stream = File.Open(_FileLocation + "/" + _FileName, FileMode.Create);
-            BinaryFormatter filter = new BinaryFormatter();
-            filter.Binder = new VersionDeserializationBinder();
+            BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new VersionDeserializationBinder();
             Debug.Log("Saving");
-            filter.Serialize(stream, saves);
+            formatter.Serialize(stream, saves);
             stream.Close();
         }
         catch (Exception)
@@ -3655,10 +3654,10 @@ public class CameraMoves : MonoBehaviour
         try
         {
             stream = File.Open(_FileLocation + "/" + _FileName, FileMode.Open);
-            BinaryFormatter filter = new BinaryFormatter();
-            filter.Binder = new VersionDeserializationBinder();
+            BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new VersionDeserializationBinder();
             Debug.Log("Loading");
-            saves = (SaveInfo)filter.Deserialize(stream);
+            saves = (SaveInfo)formatter.Deserialize(stream);
         }
         catch (Exception e)
         {
@@ -3951,7 +3950,7 @@ public class CameraMoves : MonoBehaviour
         NGUITools.SetActive(First.gameObject, false);
         NGUITools.SetActive(Second.gameObject, false);
         NGUITools.SetActive(Third.gameObject, false);
-        NGUITools.SetActive(Labe.gameObject, false);
+        NGUITools.SetActive(CoinsLabel.gameObject, false);
     }
     
     void HideCards()
@@ -3962,8 +3961,8 @@ public class CameraMoves : MonoBehaviour
         NGUITools.SetActive(First.gameObject, true);
         NGUITools.SetActive(Second.gameObject, true);
         NGUITools.SetActive(Third.gameObject, true);
-        NGUITools.SetActive(Labe.gameObject, true);
-        Labe.text = saves.coins + " coins";
+        NGUITools.SetActive(CoinsLabel.gameObject, true);
+        CoinsLabel.text = saves.coins + " coins";
         card1.Show(null, true);
         card2.Show(null, false);
     }
