@@ -1,4 +1,4 @@
-// The engine's part: builds the scene that CameraMoves expects (../shared/scene.md), with placeholder
+// The engine's part: builds the scene that CameraMoves expects, with placeholder
 // objects for the art, as Unity would load it from the game's scene and prefabs.
 using System;
 using System.Collections.Generic;

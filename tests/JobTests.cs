@@ -1,4 +1,4 @@
-// One test for each job of ../shared/jobs.md, played through the example's commands.
+// One test for each thing that the game does for a player, played through the example's commands.
 using System;
 using System.IO;
 using System.Linq;
